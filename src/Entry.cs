@@ -1,7 +1,5 @@
 using IXVEVO.Omen.Core.Background.Basic;
 using IXVEVO.Omen.Core.Common.Extensions;
-using IXVEVO.Omen.Features.Services.Profiles.Common.Models;
-using IXVEVO.Omen.Features.Services.Profiles.Common.ViewModels;
 using Microsoft.Toolkit.Uwp.Notifications;
 
 namespace IXVEVO.Omen.Features.Services.Profiles.Background

@@ -1,7 +1,6 @@
 using IXVEVO.Omen.Core.Common.Extensions;
 using IXVEVO.Omen.Core.Background.Basic;
 using IXVEVO.Omen.Core.Model.Device;
-using IXVEVO.Omen.Core.Model.Device.Models;
 using IXVEVO.Omen.Core.Model.Device.Models.AccessoryEnums;
 using IXVEVO.Omen.Core.UI.Common.Utilities;
 

@@ -1,6 +1,5 @@
 namespace IXVEVO.Omen.Features.Services.Profiles.Background
 {
-    using IXVEVO.Omen.Core.Background.Basic.Interfaces;
     using IXVEVO.Omen.Core.Model.Device.IPC;
     using IXVEVO.Omen.Core.UI.Common.Interfaces;
     using IXVEVO.Omen.Core.Utilities;
@@ -20,7 +19,6 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
     using System.Threading.Tasks;
     using System;
     using System.IO;
-    using IXVEVO.Omen.Core.Utilities.Extensions;
     using Hp.Omen.SDKs.OmenProfilesBackend.Utilities;
 
     /// <summary>
@@ -153,8 +151,8 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                     var profileID = Profile.DefaultProfileId;
 
                     this.MigrateUsingBackend(hpIDUserID, horizonUserID);
-                    // The user is appended only when the list value could be read, so it is never
-                    // created here; entries are kept as "id, ".
+                    // The user is appended when the list value could be read; a missing list reads
+                    // as empty, so the first migrated user creates it. Entries are kept as "id, ".
                     if (omenCommandCenterRegistry.TryGetValueFromSettings<string>(_profileMigratedForUsers, out string migratedUsers))
                     {
                         this.LogInfo("Migration should be complete, setting flag in registry");
@@ -232,9 +230,9 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
         {
             this.LogInfo("IsHeadSetMigrationNeededForUser");
 
-            // Returns true when the user is already in the merged list, and the caller merges only
+            // Returns true when the user is not yet in the merged list, and the caller merges only
             // in that case.
-            return (omenCommandCenterRegistry.TryGetValueFromSettings(_headsetProfileMigratedForUsers, out string migratedUsers, "")
+            return !(omenCommandCenterRegistry.TryGetValueFromSettings(_headsetProfileMigratedForUsers, out string migratedUsers, "")
                     && migratedUsers.Contains(horizonUserID));
         }
 
@@ -243,9 +241,9 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
             this.LogInfo("SetHeadsetProfileMergedFlagForUser");
 
             omenCommandCenterRegistry.TryGetValueFromSettings(_headsetProfileMigratedForUsers, out string migratedUsers, "");
-            // The first entry is stored without the ", " separator, e.g. "A" then "AB, " after
-            // adding "B"; later Contains checks depend on this raw text.
-            migratedUsers = string.IsNullOrEmpty(migratedUsers) ? horizonUserId : migratedUsers + horizonUserId + ", ";
+            // Every entry is stored as "id, ", e.g. "A, " then "A, B, " after adding "B"; later
+            // Contains checks depend on this raw text.
+            migratedUsers = migratedUsers + horizonUserId + ", ";
             omenCommandCenterRegistry.TrySetValueToSettings<string>(_headsetProfileMigratedForUsers, migratedUsers);
         }
 
@@ -474,13 +472,10 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                     {
                         var slashIndex = macroPath.IndexOf('\\');
                         // The part before the first backslash is the macro name; a path with no
-                        // backslash skips the cloud delete and the sync.
+                        // backslash is a whole macro and is its own name.
                         var macroName = slashIndex >= 0 ? macroPath.Substring(0, slashIndex) : macroPath;
-                        if (slashIndex >= 0)
-                        {
-                            await new ProfileCloudApi(new OCCAuthProvider(), new OCCCommonStore()).DeleteProfileFeature("Macros", macroName, macroPath, timestamp);
-                            await _profileSync?.SyncProfiles(ProfileSyncTrigger.MacroChanged);
-                        }
+                        await new ProfileCloudApi(new OCCAuthProvider(), new OCCCommonStore()).DeleteProfileFeature("Macros", macroName, macroPath, timestamp);
+                        await _profileSync?.SyncProfiles(ProfileSyncTrigger.MacroChanged);
                     });
                 }
             }
