@@ -34,7 +34,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
         private readonly object _fgAppHandlerLocker = new object();
         private CancellationTokenSource _tokenSource;
         private IProfileSync _profileSync;
-        internal static readonly string _oomeProfileRoot = "OmenProfile";
+        internal static readonly string _omenProfileRoot = "OmenProfile";
         private static readonly string _migrationFlag = "IsProfileMigrated2";
         internal static readonly string _headsetProfileMigratedForUsers = "HeadsetProfileMergedForUsers";
         internal static readonly string _profileMigratedForUsers = "ProfileMigratedForUsers2";
@@ -48,7 +48,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
             ProfileManager.InitializePipe("IXVEVO.Omen.Features.Services.Profiles.Background", "IXVEVO.Omen.Background.ProfileFg");
             ProfileManager.Instance.InitializeActiveProfileHelper();
             ProfileManager.Instance.ListenCommand();
-            ProfileManager.Instance.SubscribeProfileSyncEventFromBg(OnProfileSysnc);
+            ProfileManager.Instance.SubscribeProfileSyncEventFromBg(OnProfileSync);
             ProfileManager.Instance.SubscribeProfileChangedFromPipeCommand(OnProfileChangedFromUi);
             ProfileManager.Instance.SubscribeProfileDeletedEvent(OnProfileDeleted);
             ProfileManager.Instance.SubscribeSubkeyDeletedEvent(OnSubkeyDeleted);
@@ -204,7 +204,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
         {
             this.LogInfo("IsMigrationNeedForUser");
 
-            if (!registryStorage.IsExist(_oomeProfileRoot, string.Empty))
+            if (!registryStorage.IsExist(_omenProfileRoot, string.Empty))
             {
                 _ = omenCommandCenterRegistry.TrySetValueToSettings<int>(_migrationFlag, 1);
                 this.LogInfo("migration not needed, no profiles");
@@ -285,7 +285,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                 // Tracking is dropped first so that no profile switch happens while login state
                 // and profiles are being reloaded; it is restored by HandleSubscribeAppTracking
                 // after sync.
-                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Unsubscribe(HandleForgroundChanged);
+                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Unsubscribe(HandleForegroundChanged);
                 await ProfileManager.Instance.OnLoginOrLogoutEvent(isLogin);
 
                 if (isLogin)
@@ -305,10 +305,10 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                                 // registered again only when the data is still incomplete.
                                 AccountPublisherStorage.Instance.UnregisterContentChangedEvent(HandleLoginStatusChanged);//Unregister to avoid new again account info written happens and new task is fired.
 
-                                var accoutInfo = AccountPublisherStorage.Instance.ReadAccountInfo();
+                                var accountInfo = AccountPublisherStorage.Instance.ReadAccountInfo();
                                 this.LogInfo("LoginStatusChanged Logs after read account info");
 
-                                if (accoutInfo == null || string.IsNullOrEmpty(accoutInfo.UserId) || string.IsNullOrEmpty(accoutInfo.HorizonUserId))
+                                if (accountInfo == null || string.IsNullOrEmpty(accountInfo.UserId) || string.IsNullOrEmpty(accountInfo.HorizonUserId))
                                 {
                                     this.LogInfo("LoginStatusChanged UserID not loaded yet. Registering to wait until content is written to try again Enter.");
                                     AccountPublisherStorage.Instance.RegisterContentChangedEvent(HandleLoginStatusChanged);
@@ -321,7 +321,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
 
                                 this.LogInfo("User logged in");
                                 _retryHandleLoginStateChanged = _retryAttempts;
-                                this.MigrateUserProfilesIfNeed(new Core.Common.Storage.RegistryStorage("SOFTWARE\\IXVEVO\\OMEN Ally"), accoutInfo.UserId, accoutInfo.HorizonUserId, new OmenCommandCenterRegistry());
+                                this.MigrateUserProfilesIfNeed(new Core.Common.Storage.RegistryStorage("SOFTWARE\\IXVEVO\\OMEN Ally"), accountInfo.UserId, accountInfo.HorizonUserId, new OmenCommandCenterRegistry());
                             }
                             catch (Exception ex)
                             {
@@ -365,7 +365,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
             }
             else
             {
-                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Subscribe(HandleForgroundChanged);
+                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Subscribe(HandleForegroundChanged);
             }
         }
 
@@ -373,12 +373,12 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
         /// to read profile syncs sent from the UI
         /// </summary>
         /// <param name="profileSyncParams"></param>
-        private void OnProfileSysnc(ProfileSyncParams profileSyncParams)
+        private void OnProfileSync(ProfileSyncParams profileSyncParams)
         {
-            this.LogInfo("OnProfileSysnc");
+            this.LogInfo("OnProfileSync");
             if (profileSyncParams != null)
             {
-                _profileSync?.SyncProfiles(profileSyncParams.Tigger, profileSyncParams.Data);
+                _profileSync?.SyncProfiles(profileSyncParams.Trigger, profileSyncParams.Data);
             }
         }
 
@@ -499,7 +499,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
             }
         }
 
-        private void HandleForgroundChanged(object sender, ForegroundProcessChangedEventArgs fgApp)
+        private void HandleForegroundChanged(object sender, ForegroundProcessChangedEventArgs fgApp)
         {
             CancellationToken token;
             // The lock only guards swapping the token source; a newer foreground event cancels the
@@ -539,7 +539,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                         {
                             if (fgApp.New.FullpathFile.Contains(excludedApp))
                             {
-                                this.LogInfo($"ProfileBg [ProfileService] HandleForgroundChanged - {fgApp.New.ProcessName} is brought to foreground!");
+                                this.LogInfo($"ProfileBg [ProfileService] HandleForegroundChanged - {fgApp.New.ProcessName} is brought to foreground!");
                                 previousActiveAppInExclusion = true;
                                 break;
                             }
@@ -567,12 +567,12 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                         {
                             if (fgApp.New.FullpathFile.Contains(excludedApp))
                             {
-                                this.LogInfo($"ProfileBg [ProfileService] HandleForgroundChanged - Excluded app is brought to foreground!");
+                                this.LogInfo($"ProfileBg [ProfileService] HandleForegroundChanged - Excluded app is brought to foreground!");
                                 return;
                             }
                         }
 
-                        this.LogInfo($"ProfileBg [ProfileService] HandleForgroundChanged - {appFriendlyName} is brought to foreground!");
+                        this.LogInfo($"ProfileBg [ProfileService] HandleForegroundChanged - {appFriendlyName} is brought to foreground!");
                         if (token.IsCancellationRequested)
                         {
                             return;
@@ -607,11 +607,11 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
             // Enable profile changing when don't have active persistent profile
             if (active && ProfileManager.Instance.PersistentProfile != null)
             {
-                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Unsubscribe(HandleForgroundChanged);
+                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Unsubscribe(HandleForegroundChanged);
             }
             else if (LoginStatusPublisherStorage.Instance.GetLoginStatus())
             {
-                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Subscribe(HandleForgroundChanged);
+                Features.Services.Games.Common.GameTracking.AppTrackingManager.Instance.Subscribe(HandleForegroundChanged);
             }
         }
 

@@ -228,7 +228,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Common
                         _profileChangedFromPipeCommand?.Invoke();
                         break;
                     case "ProfileSync":
-                        _profileSyncEventFromBg?.Invoke(new ProfileSyncParams { Tigger = Enum.Parse<ProfileSyncTrigger>(args[1]), Data = args[2] });
+                        _profileSyncEventFromBg?.Invoke(new ProfileSyncParams { Trigger = Enum.Parse<ProfileSyncTrigger>(args[1]), Data = args[2] });
                         break;
                     case "ProfileDeleted":
                         _profileDeleted?.Invoke(args[1]);

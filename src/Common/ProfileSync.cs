@@ -23,7 +23,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Common.ProfileService
 
     public class ProfileSyncParams
     {
-        public ProfileSyncTrigger Tigger { get; set; }
+        public ProfileSyncTrigger Trigger { get; set; }
 
         public string Data { get; set; }
     }
