@@ -11,7 +11,7 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
 		private readonly static AccessoryType[] _devicesSupportProfile = { AccessoryType.Desktop, AccessoryType.DesksideDesktop, AccessoryType.DesksideBeetle, AccessoryType.DesksideCerberus, AccessoryType.DesksideFusion, AccessoryType.ThorDesktop, AccessoryType.ThorROG, AccessoryType.Titan, AccessoryType.Thor };
 		/// <summary>
 		/// Checks attachment through ProfileSupportedDeviceList, not through the
-		/// _devicesSupportProfile array below.
+		/// _devicesSupportProfile array above.
 		/// </summary>
 		public static bool IsAnyAttached()
 		{
