@@ -73,7 +73,6 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                              Hp.Omen.SDKs.OmenProfilesBackend.Utilities.LoggingUtility.LogInfoEvent += (o, s) => { /* do not log info to Ols*/ };
                              var registryStorage = new Core.Common.Storage.RegistryStorage("SOFTWARE\\IXVEVO\\OMEN Ally");
                              var authProvider = new OCCAuthProvider();
-                             var occStore = new OCCCommonStore();
                              var occRegistry = new OmenCommandCenterRegistry();
 
                              CoreUtilitiesLogger.LogInfo("MigrateUserProfilesIfNeed Default profile ID");
@@ -148,8 +147,6 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
 
                 if (this.IsMigrationNeedForUser(omenCommandCenterRegistry, registryStorage, hpIDUserID, horizonUserID))
                 {
-                    var profileID = Profile.DefaultProfileId;
-
                     this.MigrateUsingBackend(hpIDUserID, horizonUserID);
                     // The user is appended when the list value could be read; a missing list reads
                     // as empty, so the first migrated user creates it. Entries are kept as "id, ".
@@ -325,9 +322,9 @@ namespace IXVEVO.Omen.Features.Services.Profiles.Background
                             }
                             catch (Exception ex)
                             {
-                                this.LogInfo("HandleLoginStatusChanged catch : retry : " + _retryHandleLoginStateChanged.ToString());
+                                this.LogInfo("HandleLoginStatusChanged catch : retry : " + _retryHandleLoginStateChanged);
                                 _retryHandleLoginStateChanged++;
-                                this.LogError(ex.Message.ToString());
+                                this.LogError(ex.Message);
                             }
                         } while (_retryHandleLoginStateChanged >= 0 && _retryHandleLoginStateChanged < _retryAttempts);
                     });
